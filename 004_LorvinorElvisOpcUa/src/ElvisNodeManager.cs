@@ -78,15 +78,13 @@ namespace Lorvinor.Elvis.OpcUa
         throw new ArgumentNullException(nameof(parent));
 
       _nodes = new Dictionary<string, OpcDataVariableNode>();
-      // Keyed by the first process address only; lookups by any other address of the same
-      // datapoint fail in GetDatapointType.
+      // Keyed by every process address, so GetDatapointType finds the datapoint by any of them.
       _datapoints = new OpcDictionary<string, DatapointImpl>();
       foreach (var datapoint in ProcessDriver.Port.GetConnectedDatapoints())
       {
         var item = datapoint.Item;
         if (item == null) throw new InvalidOperationException($"{nameof(DatapointImpl)}.{nameof(DatapointImpl.Item)} must not be null.");
-        var pa = item.ProcessAddresses.FirstOrDefault();
-        if (pa != null)
+        foreach (var pa in item.ProcessAddresses)
           _datapoints[pa.Address] = datapoint;
 
         var dataType = item.DatapointType.DataType;
