@@ -30,13 +30,14 @@ namespace Lorvinor.Elvis.ConsumptionReportTrend
                 string[] historyReferences = consumptionReport.HistoryReferences.Select(g => g.History).ToArray();
                 string[] inputReferences = consumptionReport.HistoryReferences.Select(g => g.Input).ToArray();
 
-                Tuple<DateTime, DateTime> period = GetPeriod(DateTime.Now, false);
+                // One time for both windows, so the previous period always lies right before the
+                // last one.
+                DateTime now = DateTime.Now;
+                Tuple<DateTime, DateTime> period = GetPeriod(now, false);
                 Log.Info($"Getting snapshot with historiesCount={historyReferences.Length}, valuesCount={inputReferences.Length}, start={period.Item1}, end={period.Item2}");
                 HistorySnapshot[] snapshots = consumptionReport.GetConsumption(historyReferences, inputReferences, period.Item1, period.Item2);
 
-                // The previous period is computed from a fresh DateTime.Now, so a run that crosses
-                // a period boundary can yield two windows that are not adjacent.
-                period = GetPeriod(DateTime.Now, true);
+                period = GetPeriod(now, true);
                 Log.Info($"Getting pre snapshot with historiesCount={historyReferences.Length}, valuesCount={inputReferences.Length}, start={period.Item1}, end={period.Item2}");
                 HistorySnapshot[] preSnapshots = consumptionReport.GetConsumption(historyReferences, inputReferences, period.Item1, period.Item2);
 
