@@ -230,9 +230,8 @@ namespace Lorvinor.Elvis.PresenceSimulation {
               // Added when no recorded command for this input falls at or before 02:00, which
               // would otherwise set it during the night.
               if (existingCommand == null || existingCommand.Time > NightRecordBegin) {
-                // Fired at a random time within the first hour; OutputIndex keeps its default 0
-                // here.
-                _playback.Add(new ScheduleCommand { OutputName = statistics.InputName, Time = TimeSpan.FromHours(Random.NextDouble()), Value = statistics.Values[0].Value });
+                // Fired at a random time within the first hour, on the output of this input.
+                _playback.Add(new ScheduleCommand { OutputIndex = Item.GetArrayPropertyIndexFromName(PresenceSimulation.InputProperty, statistics.InputName), OutputName = statistics.InputName, Time = TimeSpan.FromHours(Random.NextDouble()), Value = statistics.Values[0].Value });
               }
             }
           }
