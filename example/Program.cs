@@ -84,6 +84,7 @@ static void Presence(string script)
             if (!loaded)
                 project.LoadComplete();
             loaded = true;
+            Console.WriteLine($"> {string.Join(' ', words)}");
             var name = words[0].Split('.');
             var prop = (Property)typeof(PresenceSimulation).GetField(name[0] + "Property", BindingFlags.Public | BindingFlags.Static | BindingFlags.FlattenHierarchy).GetValue(null);
             var index = name.Length > 1 ? item.GetArrayPropertyIndexFromName(prop, name[1]) : -1;
@@ -173,7 +174,7 @@ static void Design()
     foreach (var type in new[] { typeof(ExchangeCalendar), typeof(ExchangeCalendarOutputProperty), typeof(ExchangeMessagingDriverConfiguration) })
     {
         Console.WriteLine($"{type.Name}: {string.Join("; ", tables.SelectMany(t => t.GetCustomAttributes(type).Cast<object>()).Select(Describe))}");
-        foreach (var prop in type.GetProperties())
+        foreach (var prop in type.GetProperties(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly))
             Console.WriteLine($"  {prop.Name}: {string.Join("; ", tables.SelectMany(t => t.GetCustomAttributes(type, prop.Name).Cast<object>()).Select(Describe))}");
     }
 }
