@@ -36,14 +36,8 @@ namespace Lorvinor.Elvis.Core
     {
         public ItemClass(string name, Type itemType, Type implType)
         {
-            Name = name;
-            ItemType = itemType;
             ImplType = implType;
         }
-
-        public string Name { get; }
-
-        public Type ItemType { get; }
 
         public Type ImplType { get; }
     }
@@ -53,25 +47,10 @@ namespace Lorvinor.Elvis.Core
     {
         public Property(ItemClass itemClass, string name, string shortName, Type type, PropertyAttributes attributes, BindingBehaviour binding)
         {
-            ItemClass = itemClass;
             Name = name;
-            ShortName = shortName;
-            Type = type;
-            Attributes = attributes;
-            Binding = binding;
         }
 
-        public ItemClass ItemClass { get; }
-
         public string Name { get; }
-
-        public string ShortName { get; }
-
-        public Type Type { get; }
-
-        public PropertyAttributes Attributes { get; }
-
-        public BindingBehaviour Binding { get; }
     }
 
     /// <summary>One change of a property value as the binder hands it to an implementation.</summary>
@@ -307,10 +286,7 @@ namespace Lorvinor.Elvis.Core
     {
         public ReferencesAttribute(Type type)
         {
-            Type = type;
         }
-
-        public Type Type { get; }
     }
 
     /// <summary>Marks a list whose entries name and size the given array properties.</summary>
@@ -319,10 +295,7 @@ namespace Lorvinor.Elvis.Core
     {
         public ArrayPropertyConfigurationAttribute(params string[] arrayProperties)
         {
-            ArrayProperties = arrayProperties;
         }
-
-        public string[] ArrayProperties { get; }
     }
 
     /// <summary>Marks a property that the server keeps in its user configuration store.</summary>
@@ -337,13 +310,7 @@ namespace Lorvinor.Elvis.Core
     {
         public LicensedComponentAttribute(char feature, bool required)
         {
-            Feature = feature;
-            Required = required;
         }
-
-        public char Feature { get; }
-
-        public bool Required { get; }
     }
 
     /// <summary>Names the configuration class of a process driver.</summary>

@@ -51,7 +51,7 @@ namespace Lorvinor.Elvis.Server
             _folder = folder;
         }
 
-        public string GetPath(Item item, string name)
+        private string GetPath(Item item, string name)
         {
             return Path.Combine(_folder, $"{item.Name}.{name}.xml");
         }
@@ -121,15 +121,12 @@ namespace Lorvinor.Elvis.Server
         {
             Address = address;
             Value = value;
-            Quality = quality;
             EventType = eventType;
         }
 
         public string Address { get; }
 
         public object Value { get; }
-
-        public object Quality { get; }
 
         public DebugProcessPortEventType EventType { get; }
     }

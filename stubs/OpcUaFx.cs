@@ -25,8 +25,6 @@ namespace Opc.UaFx
         public int Index { get; internal set; }
 
         public OpcName GetName(string name) => new OpcName(name, this);
-
-        public override string ToString() => Value;
     }
 
     /// <summary>A node name, optionally bound to a namespace.</summary>
@@ -40,8 +38,6 @@ namespace Opc.UaFx
 
         public string Value { get; }
         public OpcNamespace Namespace { get; }
-
-        public override string ToString() => Value;
     }
 
     /// <summary>A node id: a string or numeric identifier within a namespace index.</summary>
@@ -153,13 +149,11 @@ namespace Opc.UaFx
         {
             Name = name;
             Id = id;
-            Parent = parent;
             parent?._children.Add(this);
         }
 
         public OpcNodeId Id { get; }
         public OpcName Name { get; }
-        public OpcNode Parent { get; }
         public IReadOnlyList<OpcNode> Children => _children;
     }
 
@@ -299,7 +293,7 @@ namespace Opc.UaFx
     }
 
     /// <summary>Plays a client in process: connects to a started OpcServer by its endpoint URI and reads or writes nodes.</summary>
-    public class OpcClient : IDisposable
+    public class OpcClient
     {
         private OpcServer _server;
 
@@ -320,10 +314,6 @@ namespace Opc.UaFx
             _server = OpcServer.FindStarted(ServerAddress)
                 ?? throw new InvalidOperationException($"No started OPC UA server at {ServerAddress}.");
         }
-
-        public void Disconnect() => _server = null;
-
-        public void Dispose() => Disconnect();
 
         /// <summary>Writes a variable node ("ns=2;s=ADDRESS") and raises its AfterApplyChanges; false when there is no such variable node.</summary>
         public bool WriteNode(string nodeId, object value) => ConnectedServer().FindNode(OpcNodeId.Parse(nodeId)) is OpcDataVariableNode node && node.ApplyClientWrite(value);
@@ -456,8 +446,6 @@ namespace Opc.UaFx.Server.Configuration
         private readonly Dictionary<string, string> _entries = new Dictionary<string, string>();
 
         public bool IsEnabled { get; set; }
-        /// <summary>Password by user name.</summary>
-        public IReadOnlyDictionary<string, string> Entries => _entries;
 
         public void AddEntry(string userName, string password) => _entries[userName] = password;
     }
