@@ -33,11 +33,11 @@ var command = args.Length > 0 ? args[0] : "";
 switch (command)
 {
     case "presence": Presence(args[1]); break;
-    case "trend": Print(new CustomItemCallContext(new Project(true, null)).Run(new CustomItemTrend(), new Dictionary<string, object> { ["Snapshot"] = Readings(args[1]), ["PreSnapshot"] = args.Length > 2 ? Readings(args[2]) : null })); break;
+    case "trend": RunCustomItem(new CustomItemTrend(), new() { ["Snapshot"] = Readings(args[1]), ["PreSnapshot"] = args.Length > 2 ? Readings(args[2]) : null }); break;
     case "report": Report(Enum.Parse<PeriodType>(args[1]), args[2]); break;
     case "opcua": OpcUa(args[1]); break;
-    case "packml-char": Print(new CustomItemCallContext(new Project(true, null)).Run(new PackML_CharToElvisString(), new Dictionary<string, object> { ["PackMLChar"] = byte.Parse(args[1]) })); break;
-    case "packml-dt": Print(new CustomItemCallContext(new Project(true, null)).Run(new PackML_DTToElvisDateTime(), new Dictionary<string, object> { ["PackML_DT"] = args[1].Split(',').Select(byte.Parse).ToArray() })); break;
+    case "packml-char": RunCustomItem(new PackML_CharToElvisString(), new() { ["PackMLChar"] = byte.Parse(args[1]) }); break;
+    case "packml-dt": RunCustomItem(new PackML_DTToElvisDateTime(), new() { ["PackML_DT"] = args[1].Split(',').Select(byte.Parse).ToArray() }); break;
     case "design": Design(); break;
     default: Console.WriteLine("usage: presence SCRIPT | trend SNAPSHOT [PRESNAPSHOT] | report PERIOD READINGS | opcua SCRIPT | packml-char BYTE | packml-dt B0,...,B7 | design"); return 2;
 }
@@ -53,9 +53,9 @@ static object[] Readings(string text) => text.Split(',').Select(t => t.Length ==
 
 static string Show(object value) => value is Array array ? string.Join(", ", array.Cast<object>()) : Convert.ToString(value);
 
-static void Print(IDictionary<string, object> outputs)
+static void RunCustomItem(object item, Dictionary<string, object> inputs)
 {
-    foreach (var output in outputs)
+    foreach (var output in new CustomItemCallContext(new Project(true, null)).Run(item, inputs))
         Console.WriteLine($"{output.Key}: {Show(output.Value)}");
 }
 
