@@ -242,7 +242,7 @@ namespace Opc.UaFx
     /// <summary>The algorithm of an endpoint policy.</summary>
     public enum OpcSecurityAlgorithm
     {
-        Basic256,
+        Basic256Sha256,
     }
 
     /// <summary>An endpoint security policy: a mode and an algorithm.</summary>

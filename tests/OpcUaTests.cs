@@ -10,6 +10,7 @@ using Lorvinor.Elvis.OpcUa;
 using Lorvinor.Elvis.OpcUa.PackMLConverter;
 using Lorvinor.Elvis.Server;
 using Opc.UaFx;
+using Opc.UaFx.Server;
 using Xunit;
 using static Lorvinor.Elvis.Server.DebugProcessPortEventType;
 
@@ -80,12 +81,15 @@ namespace PluginTests
             Assert.Subset(log.Lines.ToHashSet(), new HashSet<string>
             {
                 $"INFO Server will be started on endpoint opc.tcp://{Dns.GetHostName()}:4850.",
-                "INFO Add policy sing and encrypt, algorithm basic2567",
+                "INFO Add policy sing and encrypt, algorithm basic256sha256",
                 "INFO Create self signed certificate.",
                 "ERROR Unexpected data type System.DateTime.",
             });
             Assert.Contains(log.Lines, l => l.StartsWith("INFO Certificate stores") && l.Contains(@"OpcUaServer\Trusted Peer Certificates"));
             Assert.Equal(new[] { true }, host.Status);
+            var server = (OpcServer)typeof(OpcUaServerProcessDriver).GetField("_server", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(host.Driver);
+            var policy = Assert.Single(server.Security.EndpointPolicies);
+            Assert.Equal((OpcSecurityMode.SignAndEncrypt, OpcSecurityAlgorithm.Basic256Sha256), (policy.Mode, policy.Algorithm));
             var client = host.Client();
             Assert.Equal(new object[] { (short)7, 9, 9, null }, new[] { "Level", "Counter", "CounterCopy", "Stamp" }.Select(a => client.ReadNode("ns=1;s=" + a)));
         }
@@ -233,6 +237,20 @@ namespace PluginTests
 
             Assert.Contains($"INFO Server will be started on endpoint https://{Dns.GetHostName()}:4859/Elvis.", log.Lines);
             host.Client();
+        }
+
+        [Fact]
+        public void OpcDateTime_KeepsItsMilliseconds_ThroughSendAndReceive()
+        {
+            var helper = typeof(OpcUaServerProcessDriver).Assembly.GetType("Lorvinor.Elvis.OpcUa.ValueHelper");
+            var type = new DatapointType { DataType = typeof(DateTime), ProcessTypeInfo = "OPCUA_DT" };
+            var log = ElvisLogManager.GetLogger(typeof(OpcUaTests));
+            var time = new DateTime(2024, 3, 15, 10, 30, 45, 123);
+
+            var sent = helper.GetMethod("ConvertProcessValueToSend").Invoke(null, new object[] { type, time, false, log });
+            var received = helper.GetMethod("ConvertProcessValueReceived").Invoke(null, new[] { type, sent, false, log });
+
+            Assert.Equal(time, received);
         }
 
         [Theory]

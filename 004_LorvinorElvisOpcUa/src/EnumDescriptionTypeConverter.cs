@@ -35,6 +35,8 @@ namespace Lorvinor.Elvis.OpcUa
                         // name.
                         return attributes.Length > 0 && !string.IsNullOrEmpty(attributes[0].Description) ? attributes[0].Description : value.ToString();
                     }
+
+                    return value.ToString();
                 }
 
                 // A null value converts to an empty string, never to null.

@@ -127,12 +127,12 @@ namespace Lorvinor.Elvis.OpcUa
         private void InitializeSecurityPolicies()
         {
             // add a single endpoint policy which encrypts and signs customer
-            //  communications with basic256 algorithm
-            Log.Info("Add policy sing and encrypt, algorithm basic2567");
+            //  communications with basic256sha256 algorithm
+            Log.Info("Add policy sing and encrypt, algorithm basic256sha256");
             // Only one endpoint policy is added, so every client must sign and encrypt with
-            // Basic256.
+            // Basic256Sha256.
             _server.Security.EndpointPolicies.Add(
-                new OpcSecurityPolicy(OpcSecurityMode.SignAndEncrypt, OpcSecurityAlgorithm.Basic256));
+                new OpcSecurityPolicy(OpcSecurityMode.SignAndEncrypt, OpcSecurityAlgorithm.Basic256Sha256));
         }
 
         private void InitializeCertificateStore()

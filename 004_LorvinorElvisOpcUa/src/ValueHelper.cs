@@ -311,10 +311,10 @@ namespace Lorvinor.Elvis.OpcUa
                     byte hour = barray[3];
                     byte minute = barray[4];
                     byte second = barray[5];
-                    // Byte 6 is taken as is, not decoded from BCD the way MilliscondsToS7BCD
-                    // encodes it, so round trips of milliseconds do not match. Out of range bytes
-                    // make the DateTime constructor throw.
-                    var millisecond = barray[6];
+                    // Milliseconds are decoded from BCD the way MilliscondsToS7BCD encodes them:
+                    // hundreds and tens in byte 6, ones in the high nibble of byte 7. Out of range
+                    // bytes make the DateTime constructor throw.
+                    var millisecond = (barray[6] >> 4) * 100 + (barray[6] & 0x0F) * 10 + (barray[7] >> 4);
                     var value = new DateTime(year, month, day, hour, minute, second, millisecond);
                     return value;
             }
