@@ -10,7 +10,6 @@ namespace Lorvinor.Elvis.DesignExtensibility
     {
         Output,
         Settings,
-        Notification,
     }
 
     /// <summary>

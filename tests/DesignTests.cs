@@ -36,7 +36,7 @@ namespace PluginTests
         [Theory]
         [InlineData("Time", "Time", null, false, true, ListDisplayMode.Output)]
         [InlineData("ServerUrl", "URL", "Exchange Server", true, false, ListDisplayMode.Settings)]
-        [InlineData("Password", "Password", "Exchange Server", true, false, ListDisplayMode.Notification)]
+        [InlineData("Password", "Password", "Exchange Server", true, false, ListDisplayMode.Settings)]
         public void CalendarProperty_IsListedByItsMode(string member, string displayName, string? category, bool browsable, bool bindable, ListDisplayMode mode)
         {
             var attributes = Attributes(typeof(ExchangeCalendar), member);

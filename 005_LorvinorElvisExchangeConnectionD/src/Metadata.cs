@@ -129,8 +129,7 @@ namespace Lorvinor.Elvis.ExchangeConnection.Design
         }
       });
 
-      // Same attribute set as the other server fields, but its list display mode is Notification
-      // rather than Settings.
+      // Same attribute set as the other server fields, listed as Settings too.
       builder.AddCustomAttributes("Password", new Attribute[]
       { 
         BrowsableAttribute.Yes, 
@@ -139,7 +138,7 @@ namespace Lorvinor.Elvis.ExchangeConnection.Design
         new DescriptionAttribute(Resources.PropertyDescription_Password),
         new DesignerPropertyInformationAttribute 
         { 
-          ListDisplayMode = Lorvinor.Elvis.DesignExtensibility.ListDisplayMode.Notification 
+          ListDisplayMode = Lorvinor.Elvis.DesignExtensibility.ListDisplayMode.Settings 
         }
       });
 
