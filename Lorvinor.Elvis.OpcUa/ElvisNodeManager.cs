@@ -79,7 +79,7 @@ namespace Lorvinor.Elvis.OpcUa
 
       _nodes = new Dictionary<string, OpcDataVariableNode>();
       // Keyed by every process address, so GetDatapointType finds the datapoint by any of them.
-      _datapoints = new OpcDictionary<string, DatapointImpl>();
+      _datapoints = new Dictionary<string, DatapointImpl>();
       foreach (var datapoint in ProcessDriver.Port.GetConnectedDatapoints())
       {
         var item = datapoint.Item;
@@ -181,8 +181,7 @@ namespace Lorvinor.Elvis.OpcUa
 
       // This passes the bare identifier, which is the key format GetDatapointType expects.
       var address = Convert.ToString(node.Id.Value);
-      object newVal = node.Value;
-      ProcessDriver.ApplyValueChanges(address, newVal);
+      ProcessDriver.ApplyValueChanges(address, node.Value);
     }
 
     public string NodeIdFromIdentifier(string address)

@@ -47,7 +47,7 @@ namespace Lorvinor.Elvis.OpcUa
         /// <summary>
         /// Gets the OpcUaServer driver configuration object
         /// </summary>
-        public OpcUaServerProcessDriverConfiguration ConfigObject
+        public new OpcUaServerProcessDriverConfiguration ConfigObject
         {
             get { return (OpcUaServerProcessDriverConfiguration)base.ConfigObject; }
         }

@@ -32,12 +32,11 @@ namespace Lorvinor.Elvis.OpcUa
             {
                 // Converts the enum to its Description text, for example tcp to "opc.tcp", which
                 // is used as the URI scheme.
-                var description = new EnumDescriptionTypeConverter<OpcUaSchemes>();
-                var str = (string)description.ConvertTo(Schema, typeof(string));
-                return str;
+                var converter = new EnumDescriptionTypeConverter<OpcUaSchemes>();
+                return (string)converter.ConvertTo(Schema, typeof(string));
             }
 
-            set { var tmp = value; }
+            set { }
         }
 
         [DefaultValue(Constants.DefaultOpcPort)]
@@ -55,10 +54,10 @@ namespace Lorvinor.Elvis.OpcUa
         [DefaultValue(null)]
         public string OpcServiceName { get; set; }
 
-        [DefaultValue("http://opcserver.example/ElvisOpcUaServer")]
+        [DefaultValue(Constants.Namespace)]
         public string Namespace { get; set; }
 
-        [DefaultValue("Datenpunkte")]
+        [DefaultValue(Constants.NodesFolderName)]
         public string NodesFolderName { get; set; }
 
         [DefaultValue(false)]

@@ -62,9 +62,9 @@ namespace Lorvinor.Elvis.OpcUa
                         if (value is not uint uintValue)
                             break;
 
-                        var uintByteArrary = BitConverter.GetBytes(uintValue);
-                        Array.Reverse(uintByteArrary);
-                        return BitConverter.ToUInt32(uintByteArrary, 0);
+                        var uintByteArray = BitConverter.GetBytes(uintValue);
+                        Array.Reverse(uintByteArray);
+                        return BitConverter.ToUInt32(uintByteArray, 0);
                     }
 
                 case "Int64":
@@ -72,9 +72,9 @@ namespace Lorvinor.Elvis.OpcUa
                         if (value is not long longValue)
                             break;
 
-                        var longByteArry = BitConverter.GetBytes(longValue);
-                        Array.Reverse(longByteArry);
-                        return BitConverter.ToInt64(longByteArry, 0);
+                        var longByteArray = BitConverter.GetBytes(longValue);
+                        Array.Reverse(longByteArray);
+                        return BitConverter.ToInt64(longByteArray, 0);
                     }
 
                 case "UInt64":
@@ -82,9 +82,9 @@ namespace Lorvinor.Elvis.OpcUa
                         if (value is not ulong ulongVal)
                             break;
 
-                        var ulongByteArry = BitConverter.GetBytes(ulongVal);
-                        Array.Reverse(ulongByteArry);
-                        return BitConverter.ToUInt64(ulongByteArry, 0);
+                        var ulongByteArray = BitConverter.GetBytes(ulongVal);
+                        Array.Reverse(ulongByteArray);
+                        return BitConverter.ToUInt64(ulongByteArray, 0);
                     }
 
                 // Floating point values are reversed at byte level, so the result can be an
@@ -94,9 +94,9 @@ namespace Lorvinor.Elvis.OpcUa
                         if (value is not float floatVal)
                             break;
 
-                        var floatByteArry = BitConverter.GetBytes(floatVal);
-                        Array.Reverse(floatByteArry);
-                        return BitConverter.ToSingle(floatByteArry, 0);
+                        var floatByteArray = BitConverter.GetBytes(floatVal);
+                        Array.Reverse(floatByteArray);
+                        return BitConverter.ToSingle(floatByteArray, 0);
                     }
 
                 case "Double":
@@ -104,9 +104,9 @@ namespace Lorvinor.Elvis.OpcUa
                         if (value is not double doubleValue)
                             break;
 
-                        var doubleByteArry = BitConverter.GetBytes(doubleValue);
-                        Array.Reverse(doubleByteArry);
-                        return BitConverter.ToDouble(doubleByteArry, 0);
+                        var doubleByteArray = BitConverter.GetBytes(doubleValue);
+                        Array.Reverse(doubleByteArray);
+                        return BitConverter.ToDouble(doubleByteArray, 0);
                     }
             }
 
@@ -252,7 +252,7 @@ namespace Lorvinor.Elvis.OpcUa
 
                         // S7 BCD: the last 4 nibbles hold the milliseconds
                         // as hundreds, tens and ones, followed by the day of week
-                        var milliSecondsBytes = MilliscondsToS7BCD(dt.Millisecond, (int)dt.DayOfWeek + 1);
+                        var milliSecondsBytes = MillisecondsToS7BCD(dt.Millisecond, (int)dt.DayOfWeek + 1);
                         byteArray[6] = milliSecondsBytes[0];
                         byteArray[7] = milliSecondsBytes[1];
                         return byteArray;
@@ -276,8 +276,7 @@ namespace Lorvinor.Elvis.OpcUa
                     {
                         var barr = new byte[] { b };
                         var charArr = Encoding.ASCII.GetChars(barr);
-                        opcValue = new string(charArr);
-                        return opcValue;
+                        return new string(charArr);
                     }
                     else
                     {
@@ -311,12 +310,11 @@ namespace Lorvinor.Elvis.OpcUa
                     byte hour = barray[3];
                     byte minute = barray[4];
                     byte second = barray[5];
-                    // Milliseconds are decoded from BCD the way MilliscondsToS7BCD encodes them:
+                    // Milliseconds are decoded from BCD the way MillisecondsToS7BCD encodes them:
                     // hundreds and tens in byte 6, ones in the high nibble of byte 7. Out of range
                     // bytes make the DateTime constructor throw.
                     var millisecond = (barray[6] >> 4) * 100 + (barray[6] & 0x0F) * 10 + (barray[7] >> 4);
-                    var value = new DateTime(year, month, day, hour, minute, second, millisecond);
-                    return value;
+                    return new DateTime(year, month, day, hour, minute, second, millisecond);
             }
 
             return opcValue;
@@ -326,17 +324,16 @@ namespace Lorvinor.Elvis.OpcUa
         /// Example: 123 ms on a Tuesday (day 3) gives 0x12 and 0x33. Values of 1000 or more lose
         /// their digits above the hundreds.
         /// </summary>
-        private static byte[] MilliscondsToS7BCD(int milliseconds, int dayOfWeek)
+        private static byte[] MillisecondsToS7BCD(int milliseconds, int dayOfWeek)
         {
-            var ms = milliseconds;
             var byteArray = new byte[2];
-            var lstDigits = GetDigits(ms).ToList();
+            var lstDigits = GetDigits(milliseconds).ToList();
 
-            var hundred = lstDigits.Count >= 3 ? lstDigits[2] : 0;
-            var tenth = lstDigits.Count >= 2 ? lstDigits[1] : 0;
-            var single = lstDigits.Count >= 1 ? lstDigits[0] : 0;
-            byteArray[0] = (byte)((byte)(hundred << 4) + (byte)tenth);
-            byteArray[1] = (byte)((byte)(single << 4) + (byte)dayOfWeek);
+            var hundreds = lstDigits.Count >= 3 ? lstDigits[2] : 0;
+            var tens = lstDigits.Count >= 2 ? lstDigits[1] : 0;
+            var ones = lstDigits.Count >= 1 ? lstDigits[0] : 0;
+            byteArray[0] = (byte)((hundreds << 4) + tens);
+            byteArray[1] = (byte)((ones << 4) + dayOfWeek);
             return byteArray;
         }
 

@@ -128,11 +128,6 @@ namespace Opc.UaFx
         }
     }
 
-    /// <summary>A plain dictionary under the SDK's name.</summary>
-    public class OpcDictionary<TKey, TValue> : Dictionary<TKey, TValue>
-    {
-    }
-
     /// <summary>A node of the address space.</summary>
     public interface IOpcNode
     {
