@@ -108,7 +108,7 @@ namespace Lorvinor.Elvis.PresenceSimulation {
         }
       } else if (prop == PresenceSimulation.DayClassProperty) {
         // A null value maps to -1, which is also the initial "no class yet" value.
-        int dayClass = change.NewValue != null ? Convert.ToInt32((int)change.NewValue) : -1;
+        int dayClass = change.NewValue != null ? (int)change.NewValue : -1;
         if (dayClass != _currentDayClass) {
           _currentDayClass = dayClass;
           if (_collector != null) {
@@ -123,8 +123,7 @@ namespace Lorvinor.Elvis.PresenceSimulation {
             _collector.DayClasses.Add(_currentDayClass);
           }
           // Dropped so the next time update rebuilds it for the new class.
-          if (_playback != null)
-            _playback = null;
+          _playback = null;
         }
       } else if (prop == PresenceSimulation.PlayBackProperty || prop == PresenceSimulation.EnabledProperty) {
         // Toggling playback or enabling drops the open recording without saving it; its commands
@@ -255,7 +254,7 @@ namespace Lorvinor.Elvis.PresenceSimulation {
         }
         // Piecewise-linear time warp: e.g. with weights 0.5 and 1.5 for hours 0 and 1, 01:30 maps
         // to 0.5 + 0.5*1.5 = 1.25 h. It keeps order, so the sort stays valid.
-        Func<TimeSpan, TimeSpan> time = c => {
+        Func<TimeSpan, TimeSpan> warp = c => {
           int k = c.Hours;
           double s = 0;
           for (int h = 0; h < k; ++h) {
@@ -265,7 +264,7 @@ namespace Lorvinor.Elvis.PresenceSimulation {
           return TimeSpan.FromHours(s);
         };
         foreach (var cmd in _playback) {
-          cmd.Time = time(cmd.Time);
+          cmd.Time = warp(cmd.Time);
         }
       }
     }
