@@ -35,7 +35,7 @@ namespace Lorvinor.Elvis.ExchangeConnection.Design
         builder.AddCallback(typeof(ExchangeCalendarOutputProperty), ExchangeCalendarOutputPropertyCallback);
 
         // add meta data for exchange messaging driver configuration edit control
-        builder.AddCallback(typeof(ExchangeMessagingDriverConfiguration), MailMessagingDriverConfigurationCallback);
+        builder.AddCallback(typeof(ExchangeMessagingDriverConfiguration), ExchangeMessagingDriverConfigurationCallback);
 
         // create and return metadata table to register at metadata store
         return builder.CreateTable();
@@ -212,7 +212,7 @@ namespace Lorvinor.Elvis.ExchangeConnection.Design
     /// same resource keys as the calendar's server properties, so editing one of those strings
     /// changes both.
     /// </summary>
-    private void MailMessagingDriverConfigurationCallback(AttributeCallbackBuilder builder)
+    private void ExchangeMessagingDriverConfigurationCallback(AttributeCallbackBuilder builder)
     {
       // override display and category name of message properties
       builder.AddCustomAttributes("ServerUrl", new Attribute[] 
