@@ -1,6 +1,6 @@
 // Stand-in for the OPC UA SDK Opc.UaFx, which NuGet does not serve here: an in-process address space
-// with no network, holding only the members that part 004 calls, and a small in-process OpcClient
-// that plays a client's writes.
+// with no network, holding only the members that Lorvinor.Elvis.OpcUa calls, and a small in-process
+// OpcClient that plays a client's writes.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace PluginTests
 {
-    /// <summary>Consumption trends of parts 002 (custom item) and 003 (report trend item).</summary>
+    /// <summary>The consumption trends: the custom item CustomItemTrend and the report trend item ConsumptionReportTrend.</summary>
     public class ConsumptionTrendTests
     {
         private static IDictionary<string, object> RunTrend(CustomItemTrend item, object[] snapshot, object[] preSnapshot)

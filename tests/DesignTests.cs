@@ -9,7 +9,7 @@ using Xunit;
 
 namespace PluginTests
 {
-    /// <summary>Part 005: the attribute table the designer finds in the ExchangeConnection design assembly.</summary>
+    /// <summary>The attribute table the designer finds in the ExchangeConnection design assembly.</summary>
     public class DesignTests
     {
         private static List<Attribute> Attributes(Type type, string member = null)
